@@ -240,10 +240,13 @@ namespace UninstallPreviousVersion
             Environment.ExitCode = 0;
 
             WriteDesktopMsg(" --- Exiting Main ---");
+
+            PauseIfDb();
         }
 
         static void CurrentDomain_UnhandledException(object sender, UnhandledExceptionEventArgs e)
         {
+            WriteDesktopMsg("Unhandled exception: " + e.ExceptionObject);
         }
 
         public static void WriteDesktopMsg(String msg)
