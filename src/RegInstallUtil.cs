@@ -75,9 +75,9 @@ namespace UninstallPreviousVersion
                 // Throws NullReferenceException when the CLSID key cannot be opened.
                 String[] testLMSubKeyNames = testLMClsId.GetSubKeyNames();
                 
-                // clsId2Use has its braces removed and is lower case, while registry subkey names
-                // normally keep their braces, so this exact Contains check can miss them.
-                if ((testLMSubKeyNames != null) && testLMSubKeyNames.Contains(clsId2Use))
+                // clsId2Use has its braces removed and is lower case, so the stored names are
+                // compared without their braces and ignoring case.
+                if ((testLMSubKeyNames != null) && testLMSubKeyNames.Any(n => String.Compare(n.Trim('{', '}'), clsId2Use, StringComparison.OrdinalIgnoreCase) == 0))
                 {
                     // we have match with LM
                     hive = RegistryHive.LocalMachine;
@@ -133,8 +133,8 @@ namespace UninstallPreviousVersion
                     {
                         curKeyName = classSubKeys[i];
 
-                        // Also brace-less, so it matches only subkey names stored without braces.
-                        if (String.Compare(curKeyName, keyName, StringComparison.OrdinalIgnoreCase) == 0)
+                        // keyName is brace-less too, so the stored name is compared without its braces.
+                        if (String.Compare(curKeyName.Trim('{', '}'), keyName, StringComparison.OrdinalIgnoreCase) == 0)
                         {
                             keyName = curKeyName;
                             foundMatchingKey = true;
