@@ -22,7 +22,7 @@ namespace UninstallPreviousVersion
         {
             List<String> res = null;
             String automationKey = "SOFTWARE\\Microsoft\\Office";
-            const string excelkeybase = "Excel\\InstalledVersions\\";
+            const string excelkeybase = "Excel\\InstalledVersions";
 
             RegistryKey lmKey = RegistryKey.OpenBaseKey(
                  RegistryHive.LocalMachine, view);
@@ -48,10 +48,7 @@ namespace UninstallPreviousVersion
                         RegistryKey verKey = automationAddInKey.OpenSubKey(curKeyName);
                         if (verKey != null)
                         {
-                            string[] excelsubkeynames = verKey.GetSubKeyNames();
-                            // Contains compares whole subkey names, and the name compared against
-                            // ends with a backslash.
-                            if ((excelsubkeynames != null) && excelsubkeynames.Contains(excelkeybase))
+                            if (verKey.OpenSubKey(excelkeybase) != null)
                             {
                                 if (res == null)
                                 {
@@ -106,9 +103,8 @@ namespace UninstallPreviousVersion
                 return res;
             }
 
-            // Only the first subkey is searched, and its children are compared by name but deleted
-            // from automationAddInKey, the parent level.
-            RegistryKey verSubKey = automationAddInKey.OpenSubKey(verSubKeys[0]);
+            // Only the first subkey is searched; opened writable, since the match is deleted from it.
+            RegistryKey verSubKey = automationAddInKey.OpenSubKey(verSubKeys[0], true);
 
             String[] automationAddinSubKeys = verSubKey.GetSubKeyNames();
 
@@ -126,8 +122,8 @@ namespace UninstallPreviousVersion
 
                         if (String.Compare(curKeyName, addinName, StringComparison.OrdinalIgnoreCase) == 0)
                         {
-                            automationAddInKey.DeleteSubKeyTree(curKeyName);
                             foundAutoAddin = true;
+                            verSubKey.DeleteSubKeyTree(curKeyName);
 
                             break;
                         }
@@ -144,8 +140,7 @@ namespace UninstallPreviousVersion
                 }
             }
 
-            // Also runs when the loop threw, so the delete error text is replaced by the not-found
-            // text.
+            // A delete that threw has found the add-in, so its error text is kept.
             if (!foundAutoAddin)
             {
                 error = String.Format("'{0}' Auto-addin was not found under Excel Version: '{1}'", addinName, xlVer);
