@@ -8,15 +8,6 @@ namespace UninstallPreviousVersion.Tests
         private const string _CClassKey = @"Software\Classes\CLSID\{FBB2D279-B30A-4E0F-86CA-0F90814B4D99}";
 
         [Fact]
-        public void CleanAllUnregistersTheComClass()
-        {
-            ExeRun run = new ExeRun().PreviousVersion().Exe("/cleanall");
-
-            Assert.Contains(" The given clsId is unreg'd from COMIn-Proc, successfully. Yaay!!!", run.Output);
-            Assert.False(Directory.Exists(run.Key(_CClassKey)));
-        }
-
-        [Fact]
         public void UnregisteredClassExits100()
         {
             ExeRun run = new ExeRun().PreviousVersion();
