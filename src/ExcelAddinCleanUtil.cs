@@ -95,6 +95,12 @@ namespace UninstallPreviousVersion
             // Opened writable because DeleteSubKeyTree below deletes under this key.
             RegistryKey automationAddInKey = aodKey.OpenSubKey(fullAodRegKey, true);
 
+            if (automationAddInKey == null)
+            {
+                error = "Unable to open AutomationAddins key of current Excel Ver";
+                return res;
+            }
+
             String[] verSubKeys = automationAddInKey.GetSubKeyNames();
 
             if ((verSubKeys == null) || (verSubKeys.Length <= 0))
@@ -103,8 +109,10 @@ namespace UninstallPreviousVersion
                 return res;
             }
 
-            // Only the first subkey is searched; opened writable, since the match is deleted from it.
-            RegistryKey verSubKey = automationAddInKey.OpenSubKey(verSubKeys[0], true);
+            // The first subkey that holds the add-in is searched, else the first subkey; opened
+            // writable, since the match is deleted from it.
+            String verSubKeyName = verSubKeys.FirstOrDefault(n => automationAddInKey.OpenSubKey(n + "\\" + addinName) != null) ?? verSubKeys[0];
+            RegistryKey verSubKey = automationAddInKey.OpenSubKey(verSubKeyName, true);
 
             String[] automationAddinSubKeys = verSubKey.GetSubKeyNames();
 

@@ -156,18 +156,24 @@ namespace UninstallPreviousVersion
                 }
 
                 // Fallback: a type with ProcessCommandLine but no ProductRemoved property.
-                // Exceptions from GetTypes are not caught here.
                 if (mwType == null)
                 {
-                    var candidateTypes2 = from t in this.WixAssembly.GetTypes()
-                                          where ((t.IsClass || t.IsAbstract || t.IsAutoClass || t.IsInterface || t.IsExplicitLayout || t.IsLayoutSequential || t.IsPublic)
-                                                 && (t.GetMethods((BindingFlags.Static | BindingFlags.Public | BindingFlags.FlattenHierarchy)).Any(m => (m.Name.ToLower() == "processcommandline")))
-                                                 && (t.GetProperties().All(p => (p.Name.ToLower() != "productremoved")))
-                                                )
-                                          orderby t.Name.ToLower()
-                                          select t;
+                    try
+                    {
+                        var candidateTypes2 = from t in this.WixAssembly.GetTypes()
+                                              where ((t.IsClass || t.IsAbstract || t.IsAutoClass || t.IsInterface || t.IsExplicitLayout || t.IsLayoutSequential || t.IsPublic)
+                                                     && (t.GetMethods((BindingFlags.Static | BindingFlags.Public | BindingFlags.FlattenHierarchy)).Any(m => (m.Name.ToLower() == "processcommandline")))
+                                                     && (t.GetProperties().All(p => (p.Name.ToLower() != "productremoved")))
+                                                    )
+                                              orderby t.Name.ToLower()
+                                              select t;
 
-                    mwType = candidateTypes2.FirstOrDefault();
+                        mwType = candidateTypes2.FirstOrDefault();
+                    }
+                    catch (Exception ex)
+                    {
+                        UninstallPreviousVersion.Db.Log("error when finding membes in wix assembly: " + (ex.Message??"NUL"));
+                    }
                 }
 
                 if (mwType != null)

@@ -21,7 +21,6 @@ namespace UninstallPreviousVersion
             String clsId2Use = FormatClassId(classId);
 
             const string codebase = @"CODEBASE";
-            const string windowsInstaller = @"WINDOWSINSTALLER";
             const string clsidkeybase = "CLSID";
 
             RegistryView bitsToUse = RegistryView.Default;
@@ -57,13 +56,12 @@ namespace UninstallPreviousVersion
             {
                 hive = RegistryHive.LocalMachine;
 
-                // HKLM\Software\Classes\Wow6432Node\CLSID\<<Class Id>>\
-                // HKCU\Software\Classes\Wow6432Node\CLSID\<<Class Id>>\
-                arrg = @"Software\Classes\Wow6432Node\CLSID";
+                // HKLM\Software\Classes\CLSID\<<Class Id>>\
+                // HKCU\Software\Classes\CLSID\<<Class Id>>\
+                arrg = @"Software\Classes\CLSID";
 
                 arrg2 = @"Software\Classes\CLSID";
-                // In the 64-bit view the value looked for is named WINDOWSINSTALLER, not CODEBASE.
-                codebaseStr = windowsInstaller;
+                codebaseStr = codebase;
             }
             else
             {

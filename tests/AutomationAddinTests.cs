@@ -32,6 +32,39 @@ namespace UninstallPreviousVersion.Tests
         }
 
         [Fact]
+        public void MissingAutomationAddinsKeyExits150()
+        {
+            ExeRun run = new ExeRun().PreviousVersion();
+            Directory.Delete(run.Key(@"SOFTWARE\Microsoft\Office\16.0\AutomationAddins"), true);
+            run.Exe("cleanall");
+
+            Assert.Equal(150, run.ExitCode);
+            Assert.Contains("Unable to open AutomationAddins key of current Excel Ver", run.Output);
+        }
+
+        [Fact]
+        public void AddinUnderEitherOfTwoSubkeysIsDeleted()
+        {
+            // The add-in stands under each of the two subkeys in turn, so that in one of the runs it
+            // is under the one that the registry lists second.
+            foreach (String holder in new String[] { "PreviousVersion", "Other" })
+            {
+                ExeRun run = new ExeRun().PreviousVersion();
+                String addinKey = run.Key(String.Format(_CAddinKey, "16.0").Replace("PreviousVersion", holder));
+                Directory.CreateDirectory(run.Key(@"SOFTWARE\Microsoft\Office\16.0\AutomationAddins\Other"));
+                if (holder != "PreviousVersion")
+                {
+                    Directory.Move(run.Key(String.Format(_CAddinKey, "16.0")), addinKey);
+                }
+
+                run.Exe("cleanall");
+
+                Assert.Equal(0, run.ExitCode);
+                Assert.False(Directory.Exists(addinKey));
+            }
+        }
+
+        [Fact]
         public void OfficeVersionWithoutExcelIsNotCleaned()
         {
             ExeRun run = new ExeRun().PreviousVersion();
