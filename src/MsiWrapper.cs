@@ -86,8 +86,7 @@ namespace UninstallPreviousVersion
                             {
                                 // LoadFrom keeps the file locked for the life of the process, so a
                                 // second run in the same process fails at the delete above.
-                                Assembly newAssem = Assembly.LoadFrom(fullName);
-                                this.WixAssembly = newAssem;
+                                this.WixAssembly = Assembly.LoadFrom(fullName);
 
                                 res = true;
                             }

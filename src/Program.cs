@@ -39,8 +39,7 @@ namespace UninstallPreviousVersion
 
             String error = String.Empty;
 
-            System.Nullable<bool> is32Bit;
-            is32Bit = null;
+            bool? is32Bit = null;
             String clsIdToUnreg = String.Empty;
 
             string productKeyToCleanUpFrmAutomationAddin = "";
@@ -86,8 +85,7 @@ namespace UninstallPreviousVersion
             if (cleanFirstDidCOMInProc)
             {
                 string codeBase = String.Empty;
-                RegInstallUtil ri;
-                ri = new RegInstallUtil();
+                RegInstallUtil ri = new RegInstallUtil();
                 Assembly assem = null;
 
                 if (String.IsNullOrWhiteSpace(clsIdToUnreg))
@@ -106,8 +104,6 @@ namespace UninstallPreviousVersion
                     }
                     else
                     {
-                        assem = null;
-
                         assem = ri.GetAssembly(false, codeBase, ref error);
 
                         if (assem == null)
@@ -144,12 +140,10 @@ namespace UninstallPreviousVersion
                 }
                 else
                 {
-                    List<String> versList = new List<String>();
-
                     ExcelAddinCleanUtil eaClean = new ExcelAddinCleanUtil();
 
                     // gets the automation keys listed in current version of Excel
-                    versList = eaClean.GetExcelVersionsInstalled(RegistryView.Default);
+                    List<String> versList = eaClean.GetExcelVersionsInstalled(RegistryView.Default);
 
                     if (versList == null)
                     {

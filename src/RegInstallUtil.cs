@@ -102,9 +102,7 @@ namespace UninstallPreviousVersion
             RegistryKey useThisUser = RegistryKey.OpenBaseKey(
                     hive, bitsToUse);
 
-            RegistryKey classesKey = null;
-
-            classesKey = useThisUser.OpenSubKey(arrg);
+            RegistryKey classesKey = useThisUser.OpenSubKey(arrg);
 
             if (classesKey == null)
             {
@@ -115,8 +113,7 @@ namespace UninstallPreviousVersion
 
             if (!String.IsNullOrWhiteSpace(clsId2Use))
             {
-                String keyName = "*";
-                keyName = clsId2Use;
+                String keyName = clsId2Use;
 
                 // When neither path opens, classesKey is null and this call throws.
                 String[] classSubKeys = classesKey.GetSubKeyNames();
@@ -230,17 +227,14 @@ namespace UninstallPreviousVersion
             Assembly assem = null;
             error = String.Empty;
 
-            string fileLoc = @"anotherLocation";
-            fileLoc = assemPath;
-
             try
             {
                 // LoadWithPartialName is obsolete; only the LoadFrom branch is used by Program.
-                assem = readFromGac ? Assembly.LoadWithPartialName(fileLoc) : Assembly.LoadFrom(fileLoc);
+                assem = readFromGac ? Assembly.LoadWithPartialName(assemPath) : Assembly.LoadFrom(assemPath);
             }
             catch (Exception ex)
             {
-                error = String.Format("Unable to load the given file '{0}'. Error: {1}", fileLoc, ex.Message);
+                error = String.Format("Unable to load the given file '{0}'. Error: {1}", assemPath, ex.Message);
             }
 
             return assem;
@@ -254,9 +248,6 @@ namespace UninstallPreviousVersion
             try
             {
                 RegistrationServices regSvr = new RegistrationServices();
-
-                String codeBase = String.Empty;
-                String assemLoc = String.Empty;
 
                 // since our main usage is to find the stuff in the "dll" files, we will give the assembly to unregister
                 // not the Name string
