@@ -21,19 +21,19 @@ namespace UninstallPreviousVersion
         public List<String> GetExcelVersionsInstalled(RegistryView view)
         {
             List<String> res = null;
-            String automationKey = "SOFTWARE\\Microsoft\\Office";
+            String officeKeyPath = "SOFTWARE\\Microsoft\\Office";
             const string excelkeybase = "Excel\\InstalledVersions";
 
             RegistryKey lmKey = RegistryKey.OpenBaseKey(
                  RegistryHive.LocalMachine, view);
-            RegistryKey automationAddInKey = lmKey.OpenSubKey(automationKey);
+            RegistryKey officeKey = lmKey.OpenSubKey(officeKeyPath);
 
-            if (automationAddInKey == null)
+            if (officeKey == null)
             {
                 return res;
             }
 
-            string[] subKeyNames = automationAddInKey.GetSubKeyNames();
+            string[] subKeyNames = officeKey.GetSubKeyNames();
 
             if (subKeyNames != null)
             {
@@ -45,7 +45,7 @@ namespace UninstallPreviousVersion
 
                     if (isRequired)
                     {
-                        RegistryKey verKey = automationAddInKey.OpenSubKey(curKeyName);
+                        RegistryKey verKey = officeKey.OpenSubKey(curKeyName);
                         if (verKey != null)
                         {
                             if (verKey.OpenSubKey(excelkeybase) != null)
@@ -81,19 +81,19 @@ namespace UninstallPreviousVersion
                 bitsToUse = RegistryView.Registry64;
             }
 
-            String fullAodRegKey = "SOFTWARE\\Microsoft\\Office\\" + xlVer + "\\" + this._CAutomationAddinKeyBaseName;
+            String automationAddinsKeyPath = "SOFTWARE\\Microsoft\\Office\\" + xlVer + "\\" + this._CAutomationAddinKeyBaseName;
 
-            RegistryKey aodKey = RegistryKey.OpenBaseKey(
+            RegistryKey lmKey = RegistryKey.OpenBaseKey(
                 RegistryHive.LocalMachine, bitsToUse);
 
-            if (aodKey == null)
+            if (lmKey == null)
             {
                 error = "Unable to open LM Registry";
                 return res;
             }
 
             // Opened writable because DeleteSubKeyTree below deletes under this key.
-            RegistryKey automationAddInKey = aodKey.OpenSubKey(fullAodRegKey, true);
+            RegistryKey automationAddInKey = lmKey.OpenSubKey(automationAddinsKeyPath, true);
 
             if (automationAddInKey == null)
             {
@@ -156,7 +156,7 @@ namespace UninstallPreviousVersion
             }
 
             // Only the base key is closed; the subkeys opened here are left to the finalizer.
-            aodKey.Close();
+            lmKey.Close();
 
             return res;
         }

@@ -131,7 +131,7 @@ namespace UninstallPreviousVersion
 
             if (this.WixAssembly != null)
             {
-                Type mwType = null;
+                Type uninstallerType = null;
 
                 try
                 {
@@ -147,7 +147,7 @@ namespace UninstallPreviousVersion
                         orderby t.Name.ToLower()
                         select t;
 
-                    mwType = candidateTypes.FirstOrDefault();
+                    uninstallerType = candidateTypes.FirstOrDefault();
                 }
                 catch(Exception ex)
                 {
@@ -155,7 +155,7 @@ namespace UninstallPreviousVersion
                 }
 
                 // Fallback: a type with ProcessCommandLine but no ProductRemoved property.
-                if (mwType == null)
+                if (uninstallerType == null)
                 {
                     try
                     {
@@ -167,7 +167,7 @@ namespace UninstallPreviousVersion
                                               orderby t.Name.ToLower()
                                               select t;
 
-                        mwType = candidateTypes2.FirstOrDefault();
+                        uninstallerType = candidateTypes2.FirstOrDefault();
                     }
                     catch (Exception ex)
                     {
@@ -175,13 +175,13 @@ namespace UninstallPreviousVersion
                     }
                 }
 
-                if (mwType != null)
+                if (uninstallerType != null)
                 {                    
-                    UninstallPreviousVersion.Db.Log("Found Type: " + mwType.FullName ?? "NUL");
+                    UninstallPreviousVersion.Db.Log("Found Type: " + uninstallerType.FullName ?? "NUL");
 
                     try
                     {
-                        var methodInfos = mwType.GetMethods((BindingFlags.Static | BindingFlags.Public | BindingFlags.FlattenHierarchy));
+                        var methodInfos = uninstallerType.GetMethods((BindingFlags.Static | BindingFlags.Public | BindingFlags.FlattenHierarchy));
 
                         // Single throws when there are zero or several bool-returning overloads,
                         // so the null check below is never reached with null.
@@ -199,19 +199,19 @@ namespace UninstallPreviousVersion
 
                             // Property names here are matched case-sensitively, unlike the type
                             // search above.
-                            var prodProp = mwType.GetProperty("strproductKeyToUninstall", (BindingFlags.Static | BindingFlags.Public | BindingFlags.FlattenHierarchy));
+                            var prodProp = uninstallerType.GetProperty("strproductKeyToUninstall", (BindingFlags.Static | BindingFlags.Public | BindingFlags.FlattenHierarchy));
 
                             if (prodProp != null)
                             {
                                 prodProp.SetValue(null, prodKey, null);
                             }
 
-                            var resProp = mwType.GetProperty("productremoved", (BindingFlags.Static | BindingFlags.Public | BindingFlags.FlattenHierarchy));
+                            var resProp = uninstallerType.GetProperty("productremoved", (BindingFlags.Static | BindingFlags.Public | BindingFlags.FlattenHierarchy));
                             
                             // When the chosen type has no static productremoved property, the
                             // search moves to a type implementing an interface whose name contains
-                            // "productsvr". mwType is null when nothing matches, and GetProperty
-                            // on it then throws, ending in the catch.
+                            // "productsvr". uninstallerType is null when nothing matches, and
+                            // GetProperty on it then throws, ending in the catch.
                             if (resProp == null)
                             {
                                 var iSVRMatches = from t in this.WixAssembly.GetTypes()
@@ -226,9 +226,9 @@ namespace UninstallPreviousVersion
                                                       orderby t.Name.ToLower()
                                                       select t;
 
-                                mwType = candidateTypes2.FirstOrDefault();
+                                uninstallerType = candidateTypes2.FirstOrDefault();
 
-                                resProp = mwType.GetProperty("productremoved", (BindingFlags.Static | BindingFlags.Public | BindingFlags.FlattenHierarchy));
+                                resProp = uninstallerType.GetProperty("productremoved", (BindingFlags.Static | BindingFlags.Public | BindingFlags.FlattenHierarchy));
                             }
 
                             if (resProp != null)
@@ -284,7 +284,7 @@ namespace UninstallPreviousVersion
                         }
                         else
                         {
-                            UninstallPreviousVersion.Db.Log("Unable to find 'ProcessCommandLine' method in Wix type: " + mwType.FullName ?? "NUL");
+                            UninstallPreviousVersion.Db.Log("Unable to find 'ProcessCommandLine' method in Wix type: " + uninstallerType.FullName ?? "NUL");
                         }
 
                         res = true;

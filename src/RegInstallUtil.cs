@@ -36,8 +36,8 @@ namespace UninstallPreviousVersion
                 bitsToUse = RegistryView.Registry64;
             }
 
-            string arrg = @"Software\Classes\CLSID";
-            string arrg2 = null;
+            string classesPath = @"Software\Classes\CLSID";
+            string fallbackClassesPath = null;
             string codebaseStr = null;
 
             // 32 bit
@@ -49,7 +49,7 @@ namespace UninstallPreviousVersion
             {
                 hive = RegistryHive.LocalMachine;
 
-                arrg2 = @"Software\Classes\CLSID";
+                fallbackClassesPath = @"Software\Classes\CLSID";
                 codebaseStr = codebase;
             }
             else if (bitsToUse == RegistryView.Registry64)
@@ -58,9 +58,9 @@ namespace UninstallPreviousVersion
 
                 // HKLM\Software\Classes\CLSID\<<Class Id>>\
                 // HKCU\Software\Classes\CLSID\<<Class Id>>\
-                arrg = @"Software\Classes\CLSID";
+                classesPath = @"Software\Classes\CLSID";
 
-                arrg2 = @"Software\Classes\CLSID";
+                fallbackClassesPath = @"Software\Classes\CLSID";
                 codebaseStr = codebase;
             }
             else
@@ -81,8 +81,8 @@ namespace UninstallPreviousVersion
                     hive = RegistryHive.LocalMachine;
 
                     // we are going with LM
-                    arrg = @"Software\Classes\CLSID";
-                    arrg2 = @"Software\Classes\CLSID";
+                    classesPath = @"Software\Classes\CLSID";
+                    fallbackClassesPath = @"Software\Classes\CLSID";
 
                     codebaseStr = codebase;
                 }
@@ -91,22 +91,22 @@ namespace UninstallPreviousVersion
                     // LM not found, go with CU
                     hive = RegistryHive.CurrentUser;
 
-                    arrg = @"Software\Classes\CLSID";
-                    arrg2 = @"Software\Classes\CLSID";
+                    classesPath = @"Software\Classes\CLSID";
+                    fallbackClassesPath = @"Software\Classes\CLSID";
 
                     // Default Code Base Str
                     codebaseStr = codebase;
                 }
             }
 
-            RegistryKey useThisUser = RegistryKey.OpenBaseKey(
+            RegistryKey hiveKey = RegistryKey.OpenBaseKey(
                     hive, bitsToUse);
 
-            RegistryKey classesKey = useThisUser.OpenSubKey(arrg);
+            RegistryKey classesKey = hiveKey.OpenSubKey(classesPath);
 
             if (classesKey == null)
             {
-                classesKey = useThisUser.OpenSubKey(arrg2);
+                classesKey = hiveKey.OpenSubKey(fallbackClassesPath);
             }
 
             String codeBase = String.Empty;
@@ -167,21 +167,21 @@ namespace UninstallPreviousVersion
                     {
                         RegistryKey foundInProcKey = foundKey.OpenSubKey(innerKeyName);
 
-                        String[] names2 = foundInProcKey.GetValueNames();
+                        String[] valueNames = foundInProcKey.GetValueNames();
 
-                        if (names2 != null)
+                        if (valueNames != null)
                         {
                             String codebaseKeyName = @"CODEBASE";
 
                             Boolean foundCodeBase = false;
 
-                            if (names2 != null)
+                            if (valueNames != null)
                             {
-                                foreach (string curKeyName2 in names2)
+                                foreach (string curValueName in valueNames)
                                 {
-                                    if (String.Compare(codebaseStr, curKeyName2, StringComparison.OrdinalIgnoreCase) == 0)
+                                    if (String.Compare(codebaseStr, curValueName, StringComparison.OrdinalIgnoreCase) == 0)
                                     {
-                                        codebaseKeyName = curKeyName2;
+                                        codebaseKeyName = curValueName;
                                         foundCodeBase = true;
                                         break;
                                     }
